@@ -73,7 +73,7 @@ namespace Obtanix.Firmware
                 // Read the next token from the stream.
                 String token = _streamTokenizer.ReadNextToken();
 
-                if (token.ToLower().Equals("sididentifier"))
+                if (token.ToLowerInvariant().Equals("sididentifier"))
                 {
                     // Change the stream tokenizer temporarily to read a '\n' or a '\r'.
                     _streamTokenizer.WhitespaceChars = new[] {'\n', '\r'};
@@ -84,7 +84,7 @@ namespace Obtanix.Firmware
 
                     _listener.SidIdentifierParsed(token);
                 }
-                else if (token.ToLower().Equals("product"))
+                else if (token.ToLowerInvariant().Equals("product"))
                 {
                     // Change the stream tokenizer temporarily to read a '\n' or a '\r'.
                     _streamTokenizer.WhitespaceChars = new[] { '\n', '\r' };
@@ -95,7 +95,7 @@ namespace Obtanix.Firmware
 
                     _listener.ProductIdParsed(token);
                 }
-                else if (token.ToLower().Equals("begin"))
+                else if (token.ToLowerInvariant().Equals("begin"))
                 {
                     // BEGIN addresses are hex without a 0x prefix.
                     uint beginAddress = UInt32.Parse(_streamTokenizer.ReadNextToken(), NumberStyles.AllowHexSpecifier);
@@ -103,7 +103,7 @@ namespace Obtanix.Firmware
 
                     _listener.BeginCommandParsed(beginAddress, endAddress);
                 }
-                else if (token.ToLower().Equals("write"))
+                else if (token.ToLowerInvariant().Equals("write"))
                 {
                     uint address = UInt32.Parse(_streamTokenizer.ReadNextToken(), NumberStyles.AllowHexSpecifier);
                     // The byte count is decimal, while the address and each data byte are hex.
@@ -118,7 +118,7 @@ namespace Obtanix.Firmware
 
                     _listener.WriteCommandParsed(address, data);
                 }
-                else if (token.ToLower().Equals("end"))
+                else if (token.ToLowerInvariant().Equals("end"))
                 {
                     _listener.EndCommandParsed();
                 }

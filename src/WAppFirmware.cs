@@ -53,7 +53,8 @@ namespace Obtanix.Firmware
         private readonly DataBlock[] _applicationDataBlocks;
         private IFirmwareLoader _firmwareLoader;
         /// <summary>
-        /// Index of the block being written. It stays at the array length after a completed load.
+        /// Index of the block being written. It stays at the array length after a completed load,
+        /// and Load sets it back to 0.
         /// </summary>
         private int _currentApplicationDataBlock = 0;
 
@@ -143,6 +144,7 @@ namespace Obtanix.Firmware
         {
             VerifyCurrentStateIs(State.Initial);
             _firmwareLoader = firmwareLoader;
+            _currentApplicationDataBlock = 0;
             // The range starts at block 0 and spans the total byte count, so it matches the blocks
             // only when they are contiguous from there. Example: 0x100 bytes at 0x4000 and 0x80 at
             // 0x4100 give 0x4000 to 0x4180. At least one block is required.
@@ -198,7 +200,7 @@ namespace Obtanix.Firmware
 
         public void SoftbootStarted()
         {
-            // On a fresh load this sends block 0.
+            // This sends block 0.
             _currentState = State.WaitingForWriteFinished;
             _firmwareLoader.Write(_applicationDataBlocks[_currentApplicationDataBlock].Address,
                         _applicationDataBlocks[_currentApplicationDataBlock].Data,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -46,11 +47,21 @@ namespace Obtanix.Firmware.Tests
         [Fact]
         public void ParserPassesEachCommandToTheListener()
         {
-            var commands = Parse(Sample, out var lastResult);
+            // Turkish lowercases I to a dotless i.
+            var currentCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                var commands = Parse(Sample, out var lastResult);
 
-            Assert.True(lastResult);
-            Assert.Equal(new[] { "SID Sid 7 A", "PRODUCT Prod X", "BEGIN 1000 1FFF", "WRITE 1000 41-42",
-                "WRITE 1002 43-00", "BEGIN 2000 20FF", "WRITE 2000 7E", "END" }, commands);
+                Assert.True(lastResult);
+                Assert.Equal(new[] { "SID Sid 7 A", "PRODUCT Prod X", "BEGIN 1000 1FFF", "WRITE 1000 41-42",
+                    "WRITE 1002 43-00", "BEGIN 2000 20FF", "WRITE 2000 7E", "END" }, commands);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = currentCulture;
+            }
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Obtanix.Utility;
@@ -61,9 +62,11 @@ namespace Obtanix.Firmware.Tests
             var loader = new RecordingLoader { Firmware = firmware };
 
             firmware.Load(loader);
+            firmware.Load(loader);
 
-            Assert.Equal(new[] { "Prepare 4000 4006", "SoftBoot 100 3", "StartSoftBoot", "Write 4000 2",
-                "Write 4002 3", "Write 5000 1", "Finish" }, loader.Calls);
+            var calls = new[] { "Prepare 4000 4006", "SoftBoot 100 3", "StartSoftBoot", "Write 4000 2",
+                "Write 4002 3", "Write 5000 1", "Finish" };
+            Assert.Equal(calls.Concat(calls), loader.Calls);
             Assert.True(firmware.IsCompatible("P1") && firmware.IsCompatible("P2"));
             Assert.False(firmware.IsCompatible("P3"));
             Assert.Throws<InvalidOperationException>(() => firmware.PrepareFinished());
