@@ -220,7 +220,7 @@ namespace Obtanix.Firmware
                 var writeCommand = addressEnumerator.Current;
                 if((address >= writeCommand.Address) && (address < (writeCommand.Address + (uint)writeCommand.Data.Length)))
                 {
-                    dataIndex = (uint)(address - writeCommand.Address);
+                    dataIndex = address - writeCommand.Address;
                     return addressEnumerator;
                 }
             }

@@ -49,8 +49,7 @@ namespace Obtanix.Firmware
             // the stream invalid.
             while(_isValid && _lastCommand != ScpCommands.End)
             {
-                bool commandParsed = _scpParser.ParseNextCommand();
-                if(!commandParsed)
+                if(!_scpParser.ParseNextCommand())
                 {
                     _isValid = false;
                 }

@@ -263,7 +263,7 @@ namespace Obtanix.Firmware
                 var dataBlock = (DataBlock)addressEnumerator.Current;
                 if ((address >= dataBlock.Address) && (address < (dataBlock.Address + (uint)dataBlock.Data.Length)))
                 {
-                    dataIndex = (uint)(address - dataBlock.Address);
+                    dataIndex = address - dataBlock.Address;
                     return addressEnumerator;
                 }
             }
