@@ -225,8 +225,8 @@ namespace Obtanix.Firmware
             var dataAddressIterator = FindData(address, out var dataIndex);
             do
             {
-                var writeCommand = (DataBlock)dataAddressIterator.Current;
-                length = Array.IndexOf(writeCommand.Data, (byte)0, (int)dataIndex);
+                var dataBlock = (DataBlock)dataAddressIterator.Current;
+                length = Array.IndexOf(dataBlock.Data, (byte)0, (int)dataIndex);
                 if (length >= 0)
                 {
                     currentOffset += (uint)(length - dataIndex);
@@ -236,12 +236,12 @@ namespace Obtanix.Firmware
                     }
                     return System.Text.Encoding.ASCII.GetString(GetData(address, currentOffset));
                 }
-                currentOffset += (uint)writeCommand.Data.Length - dataIndex;
+                currentOffset += (uint)dataBlock.Data.Length - dataIndex;
                 if (currentOffset > maximumLength)
                 {
                     throw new ArgumentException("WAppFirmware.GetNullTerminatedAscii; maximum length exceeded.");
                 }
-                if (!dataAddressIterator.MoveNext() || (((DataBlock)dataAddressIterator.Current).Address != writeCommand.Address + writeCommand.Data.Length))
+                if (!dataAddressIterator.MoveNext() || (((DataBlock)dataAddressIterator.Current).Address != dataBlock.Address + dataBlock.Data.Length))
                 {
                     throw new ArgumentException("WAppFirmware.GetNullTerminatedAscii; data spans non-contiguous write commands.");
                 }
